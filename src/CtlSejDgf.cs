@@ -184,10 +184,11 @@ namespace QUATEVIA.API.PP.MCO.GENRSA
 
 
             StreamReader srIn = new StreamReader(ANO_FileName, Encoding.Default);
-            StreamWriter sw = new StreamWriter(tmp_file, false, Encoding.Default);
+            StreamWriter sw = null;
 
             try
             {
+                sw = new StreamWriter(tmp_file, false, Encoding.Default);
                 string ligne = string.Empty;
 
                 while ((ligne = srIn.ReadLine()) != null)
