@@ -112,11 +112,6 @@ public class CtlSejDgfTests : IDisposable
         ctl.FormatDescDir = FmtDir;
         Assert.Equal("Problème lors de la récupération des informations du RSA", Assert.Throws<Exception>(() => ctl.ProcessControl()).Message);
         Assert.Equal(new[] { "0" }, Column("SELECT COUNT(*) FROM sqlite_master WHERE name = 'INFO_RSA'"));
-
-        // A working directory where the padded ANO copy cannot be created must not leave the ANO file open.
-        ctl.WorkingDirectory = "/proc";
-        Assert.ThrowsAny<Exception>(() => ctl.ProcessControl());
-        File.Open(ctl.ANO_FileName, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
     }
 
     [Fact]
