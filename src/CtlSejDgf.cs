@@ -38,7 +38,7 @@ namespace QUATEVIA.API.PP.MCO.GENRSA
 
         private string ficrsa;
         private string ficano;
-        private string fctra;
+        private string fictra;
         private string wksdir;
         private string logdir;
         private string cnxstr;
@@ -90,8 +90,8 @@ namespace QUATEVIA.API.PP.MCO.GENRSA
 
         public string TRA_FileName
         {
-            get { return fctra; }
-            set { fctra = value; }
+            get { return fictra; }
+            set { fictra = value; }
         }
 
         public string FormatDescDir
